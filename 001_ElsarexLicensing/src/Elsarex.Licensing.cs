@@ -10,6 +10,19 @@ namespace Elsarex.Licensing;
 /// "B8F8E02620D4AA253956851BF6884246963F656B" alone tells nobody anything.</summary>
 public sealed record Computer(string Id, string? Name, DateTimeOffset Since);
 
+/// <summary>Why an activation failed; None when it succeeded.</summary>
+public enum ActivationError
+{
+    None,
+    Network,
+    Server,
+    UnknownKey,
+    Revoked,
+    Expired,
+    BadKey,
+    Limit
+}
+
 /// <summary>The server's answer to an activation. One shape on both
 /// paths: the token and the names a computer needs on success, and, when
 /// the seat limit is reached, the computers already seated so the user can

@@ -16,7 +16,7 @@ public sealed record AnnoBackground
     /// A Solid or Gradient kind with an empty color list still counts as disabled, so Make returns
     /// the content box unchanged.
     /// </summary>
-    public bool IsEnabled => Kind != BackgroundKind.Off && Colors.Count > 0;
+    public bool IsEnabled => Kind != BackgroundKind.None && Colors.Count > 0;
 
     public static AnnoBackground FromColor(AnnotationSwatch color) =>
         new() { Kind = BackgroundKind.Solid, Colors = [color] };

@@ -624,7 +624,7 @@ public sealed class AnnoEditor
             AnnotationTool.Rectangle or AnnotationTool.FilledRectangle or AnnotationTool.Ellipse => new AnnoShapeKind.Geo(new GeoProps
             {
                 Geo = Tool == AnnotationTool.Ellipse ? GeoKind.Ellipse : GeoKind.Rectangle,
-                Fill = Tool == AnnotationTool.FilledRectangle ? AnnoFillStyle.Semi : AnnoFillStyle.None,
+                Fill = Tool == AnnotationTool.FilledRectangle ? AnnoFillStyle.Solid : AnnoFillStyle.None,
                 Swatch = CurrentSwatch,
                 StrokeWidth = PageStrokeWidth(CurrentStrokeWidth),
                 Dash = CurrentDash,
@@ -716,7 +716,7 @@ public sealed class AnnoEditor
                 UpdateArrowEnd(creating.Id, pointer);
                 break;
             case AnnoInteraction.Brushing brushing:
-                SetBrush(Box.FromPoints(brushing.Origin, pointer.PagePoint));
+                SetBrush(Box.FromPoints([brushing.Origin, pointer.PagePoint]));
                 break;
             case AnnoInteraction.Translating translating:
                 Translate(translating.Origin, translating.Initial, pointer);
@@ -812,7 +812,7 @@ public sealed class AnnoEditor
                 }
                 break;
             case AnnoInteraction.Brushing brushing:
-                var brushBox = Box.FromPoints(brushing.Origin, pointer.PagePoint);
+                var brushBox = Box.FromPoints([brushing.Origin, pointer.PagePoint]);
                 var picked = ShapesIn(brushBox).Select(s => s.Id);
                 if (pointer.Shift)
                 {
@@ -1292,7 +1292,7 @@ public sealed class AnnoEditor
         {
             Swatch = CurrentSwatch,
             FontSize = CurrentTextFontSize,
-            FontFamily = CurrentFontFamily,
+            FontFamily = CurrentFontFamily ?? AnnoFontFamily.Pro,
             IsBold = CurrentTextIsBold,
             IsItalic = CurrentTextIsItalic,
             IsUnderline = CurrentTextIsUnderline,

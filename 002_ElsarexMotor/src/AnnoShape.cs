@@ -57,15 +57,15 @@ public sealed record AnnoShape
     [JsonIgnore]
     public AnnotationTool Tool => Kind switch
     {
-        AnnoShapeKind.Geo { Props.Geo: Geo.Rectangle } g
-            => g.Props.Fill != GeoFill.None ? AnnotationTool.FilledRectangle : AnnotationTool.Rectangle,
+        AnnoShapeKind.Geo { Props.Geo: GeoKind.Rectangle } g
+            => g.Props.Fill != AnnoFillStyle.None ? AnnotationTool.FilledRectangle : AnnotationTool.Rectangle,
         AnnoShapeKind.Geo => AnnotationTool.Ellipse,
         AnnoShapeKind.Draw => AnnotationTool.Freehand,
-        AnnoShapeKind.Arrow { Props: { ArrowheadStart: ArrowheadType.None,
-                                       ArrowheadEnd: ArrowheadType.None } } => AnnotationTool.Line,
+        AnnoShapeKind.Arrow { Props: { ArrowheadStart: Arrowhead.None,
+                                       ArrowheadEnd: Arrowhead.None } } => AnnotationTool.Line,
         AnnoShapeKind.Arrow => AnnotationTool.Arrow,
         AnnoShapeKind.Text => AnnotationTool.Text,
-        AnnoShapeKind.Redaction r => r.Props is { Kind: RedactionMode.Blur }
+        AnnoShapeKind.Redaction r => r.Props is { Kind: RedactionKind.Blur }
             ? AnnotationTool.Blur : AnnotationTool.Pixelate,
         AnnoShapeKind.Highlight => AnnotationTool.Highlight,
         AnnoShapeKind.Numbered => AnnotationTool.NumberedCircle,
@@ -92,7 +92,7 @@ public sealed record AnnoShape
     [JsonIgnore]
     public bool IsFilled => Kind switch
     {
-        AnnoShapeKind.Geo g => g.Props.Fill != GeoFill.None,
+        AnnoShapeKind.Geo g => g.Props.Fill != AnnoFillStyle.None,
         AnnoShapeKind.Draw d => d.Props.IsClosed,
         AnnoShapeKind.Arrow => false,
         _ => true,

@@ -35,11 +35,11 @@ namespace Elsarex.Motor
             {
                 return [];
             }
-            // Thinning and streamline are both off, so the ink outline follows the recorded points
-            // without smoothing or pressure taper.
+            // The solid presets turn thinning off, so the ink keeps its width along the recorded
+            // points without pressure taper.
             StrokeOptions options = FreehandSettings.ForDrawShape(
-                isPen: props.IsPen, isComplete: props.IsComplete, size: props.StrokeWidth,
-                thinning: false, streamline: false);
+                isPen: props.IsPen, isComplete: props.IsComplete, strokeWidth: props.StrokeWidth,
+                forceComplete: false, forceSolid: true);
             InkPathSink sink = SvgInk.Render(props.Points, options);
             return [new RenderElement { Content = new RenderContent.Path(sink.Path), Fill = props.Swatch, UsesEvenOddFill = false }];
         }
@@ -49,7 +49,7 @@ namespace Elsarex.Motor
             PathBuilder path = GeoPaths.PathFor(props);
             // Any fill other than None draws one solid filled path with no stroke, so the dash
             // style and stroke width are ignored for filled figures.
-            if (props.Fill != Fill.None)
+            if (props.Fill != AnnoFillStyle.None)
             {
                 return [new RenderElement { Content = new RenderContent.Path(path.SolidPath()), Fill = props.Swatch }];
             }
@@ -67,7 +67,7 @@ namespace Elsarex.Motor
                 DashStyle.Draw => new RenderElement
                 {
                     Content = new RenderContent.Path(path.DrawPath(new PathBuilder.DrawOptions(
-                        Size: strokeWidth, Seed: seed, Roundness: null, Offset: null, PasteurizeSegments: 2))),
+                        StrokeWidth: strokeWidth, RandomSeed: seed, Offset: null, Roundness: null, Passes: 2))),
                     Stroke = color, StrokeWidth = strokeWidth,
                 },
                 DashStyle.Solid => new RenderElement { Content = new RenderContent.Path(path.SolidPath()), Stroke = color, StrokeWidth = strokeWidth },

@@ -1,5 +1,3 @@
-using Elsarex.Clerk;
-
 namespace Elsarex.Motor;
 
 public static class ArrowShared {

@@ -1,12 +1,6 @@
 using System.Text.Json.Serialization;
-using Elsarex.Clerk;
 
 namespace Elsarex.Motor;
-
-public enum ArrowTerminal {
-	Start,
-	End
-}
 
 /// <summary>
 /// Handle is where the user placed the end; Point is the drawn end.
@@ -24,8 +18,3 @@ public readonly record struct ArcInfo(
 	int LargeArcFlag,
 	int SweepFlag
 );
-
-public abstract record ArrowBody {
-	public sealed record Straight(Vec Start, Vec End) : ArrowBody;
-	public sealed record Arc(ArcInfo Info) : ArrowBody;
-}

@@ -202,7 +202,7 @@ public static class CurvedArrow
 				// point.
 				if (!(rel == ArrowShared.Relationship.DoubleBound && radLength < 30))
 				{
-					if (rel == ArrowShared.Relationship.None)
+					if (rel == ArrowShared.Relationship.Safe)
 					{
 						if (!sii.DidIntersect)
 						{

@@ -10,7 +10,7 @@ namespace Elsarex.Motor;
 public interface ITextLayout
 {
     /// <summary>Width and height of the rendered string.</summary>
-    (double Width, double Height) Measure(TextProps props);
+    (double W, double H) Measure(TextProps props);
 
     /// <summary>The string's glyphs as a path.</summary>
     PathData GlyphPath(TextProps props);

@@ -9,16 +9,16 @@ public sealed record TextProps
     public AnnotationSwatch Swatch { get; init; } = Swatches.Red;
     /// <summary>Font size in source-backing pixels. Default 48.</summary>
     public double FontSize { get; init; } = 48;
-    /// <summary>Font family. Default <see cref="AnnoFontFamily.Bold"/>.</summary>
-    public AnnoFontFamily FontFamily { get; init; } = AnnoFontFamily.Bold;
+    /// <summary>Font family. Default <see cref="AnnoFontFamily.Pro"/>.</summary>
+    public AnnoFontFamily FontFamily { get; init; } = AnnoFontFamily.Pro;
     /// <summary>Bold modifier applied after family. Default <c>true</c>.</summary>
     public bool IsBold { get; init; } = true;
     /// <summary>Italic modifier applied after family.</summary>
     public bool IsItalic { get; init; } = false;
     /// <summary>Underline drawn at the baseline.</summary>
     public bool IsUnderline { get; init; } = false;
-    /// <summary>Horizontal alignment within <see cref="W"/>. Default <see cref="TextAlign.Left"/>.</summary>
-    public TextAlign Align { get; init; } = TextAlign.Left;
+    /// <summary>Horizontal alignment within <see cref="W"/>. Default <see cref="TextAlign.Start"/>.</summary>
+    public TextAlign Align { get; init; } = TextAlign.Start;
     /// <summary>Wrap width in points. Default 16. Ignored when <see cref="AutoSize"/> is true.</summary>
     public double W { get; init; } = 16;
     /// <summary>When true, computes <c>W</c> ignoring the caller supplied one, based on the longest sentence in <c>Text</c>.</summary>
@@ -28,8 +28,8 @@ public sealed record TextProps
 /// <summary>Properties for <see cref="RedactionBuilder"/>.</summary>
 public sealed record RedactionProps
 {
-    /// <summary>Fill pattern. Default <see cref="RedactionKind.Banker"/>.</summary>
-    public RedactionKind Kind { get; init; } = RedactionKind.Banker;
+    /// <summary>Fill pattern. Default <see cref="RedactionKind.Blur"/>.</summary>
+    public RedactionKind Kind { get; init; } = RedactionKind.Blur;
     /// <summary>Envelope width in points. Default 100.</summary>
     public double W { get; init; } = 100;
     /// <summary>Envelope height in points. Default 100.</summary>

@@ -9,7 +9,7 @@ public readonly record struct AnnoSelectionHandle(HandleKind Kind, int Corner = 
 
     public bool IsRotate => Kind == HandleKind.Rotate;
 
-    public bool IsArrowHandle => Kind is HandleKind.ArrowStart or HandleKind.ArrowCenter
+    public bool IsArrowHandle => Kind is HandleKind.ArrowStart or HandleKind.ArrowMiddle
         or HandleKind.ArrowEnd;
 
     /// <summary>

@@ -47,11 +47,11 @@ namespace Elsarex.Motor
             bool bothBoundsTheSame = startInfo is not null && endInfo is not null && startInfo.Shape.Id == endInfo.Shape.Id;
             ArrowShared.Relationship relationship = startInfo is not null && endInfo is not null
                 ? ArrowShared.BoundShapeRelationship(document, startInfo.Shape.Id, endInfo.Shape.Id)
-                : ArrowShared.Relationship.NoRelationship;
+                : ArrowShared.Relationship.Safe;
 
             // Between two separate shapes with imprecise bindings, one end missing a closed target
             // is placed 10 units past the other end along the arrow direction.
-            if (relationship == ArrowShared.Relationship.NoRelationship && startInfo is not null && endInfo is not null &&
+            if (relationship == ArrowShared.Relationship.Safe && startInfo is not null && endInfo is not null &&
                 !bothBoundsTheSame && !startInfo.IsExact && !endInfo.IsExact)
             {
                 if (endInfo.DidIntersect && !startInfo.DidIntersect)

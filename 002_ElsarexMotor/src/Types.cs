@@ -28,7 +28,7 @@ public sealed record GeoProps
     public double H { get; init; } = 100;
     public AnnotationSwatch Swatch { get; init; } = Swatches.Red;
     public double StrokeWidth { get; init; } = 8;
-    public AnnoFillStyle Fill { get; init; } = AnnoFillStyle.Outline;
+    public AnnoFillStyle Fill { get; init; } = AnnoFillStyle.None;
     public DashStyle Dash { get; init; } = DashStyle.Solid;
     public double CornerRadius { get; init; }
 }
