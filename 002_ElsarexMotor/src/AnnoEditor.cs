@@ -1132,9 +1132,6 @@ public sealed class AnnoEditor
         }
         // The shape's map into the selection's local space.
         var shapeToPage = Mat.Multiply(selectionTransform.Inverse, shape.PageTransform);
-        var localOrigin = shapeToPage.ApplyToPoint(new Vec(0, 0, 1));
-        var newLocalOrigin = new Vec(anchor.X + (localOrigin.X - anchor.X) * scaleX, anchor.Y + (localOrigin.Y - anchor.Y) * scaleY, 1);
-        var newPageOrigin = selectionTransform.ApplyToPoint(newLocalOrigin);
         // For a shape rotated inside the selection, the selection's X and Y scales are mixed by
         // |cos| and |sin| of its relative angle. At 90° the shape's width takes scaleY, and at 0°
         // it takes scaleX unchanged.
@@ -1143,6 +1140,12 @@ public sealed class AnnoEditor
         var sin = Math.Abs(Math.Sin(angle));
         var sx = scaleX * cos + scaleY * sin;
         var sy = scaleY * cos + scaleX * sin;
+        // A box flipped by a negative scale is placed from its far corner, which the flip turns
+        // into its top-left; drawn points and arrow ends flip around the origin itself.
+        var size = shape.Kind is AnnoShapeKind.Draw or AnnoShapeKind.Arrow ? default : Document.Geometry(shape).Bounds;
+        var localOrigin = shapeToPage.ApplyToPoint(new Vec(sx < 0 ? size.W : 0, sy < 0 ? size.H : 0, 1));
+        var newLocalOrigin = new Vec(anchor.X + (localOrigin.X - anchor.X) * scaleX, anchor.Y + (localOrigin.Y - anchor.Y) * scaleY, 1);
+        var newPageOrigin = selectionTransform.ApplyToPoint(newLocalOrigin);
 
         Document.Update(id, current =>
         {
