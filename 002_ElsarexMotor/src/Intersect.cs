@@ -8,9 +8,9 @@ public static class Intersect
     private static readonly Vec NaNPoint = new(double.NaN, double.NaN);
 
     /// <summary>
-    /// The two crossings of two circles. The first lies clockwise of the second as seen from the
-    /// second circle's centre (with y pointing down, against the direction of growing angles).
-    /// Circles that do not meet, or that share a centre, give two NaN points.
+    /// The two crossings of two circles: the first at the smaller angle around the second circle's
+    /// centre, the second at the larger. Circles that do not meet, or that share a centre, give two
+    /// NaN points.
     /// </summary>
     public static Vec[] CircleCircle(Vec c1, double r1, Vec c2, double r2)
     {
