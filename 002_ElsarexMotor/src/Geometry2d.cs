@@ -28,22 +28,9 @@ namespace Elsarex.Motor
         /// The nearest point on the vertex edges; a lone vertex is its own nearest point, and no
         /// vertices give the point back.
         /// </summary>
-        public virtual Vec NearestPoint(Vec point)
-        {
-            Vec best = Vertices.Count > 0 ? Vertices[0] : point;
-            double bestD2 = Vec.Dist2(best, point);
-            foreach (var (a, b) in VertexEdges())
-            {
-                Vec np = Vec.NearestPointOnLineSegment(a, b, point);
-                double d2 = Vec.Dist2(np, point);
-                if (d2 < bestD2)
-                {
-                    best = np;
-                    bestD2 = d2;
-                }
-            }
-            return best;
-        }
+        public virtual Vec NearestPoint(Vec point) => Vertices.Count == 1
+            ? Vertices[0]
+            : VertexEdges().Select(e => Vec.NearestPointOnLineSegment(e.A, e.B, point)).DefaultIfEmpty(point).MinBy(p => Vec.Dist2(p, point));
 
         /// <summary>
         /// Negative inside a closed outline that is filled or hit inside.
@@ -73,21 +60,22 @@ namespace Elsarex.Motor
             {
                 return false;
             }
-            var polygonEdges = Enumerable.Range(0, polygon.Count).Select(i => (A: polygon[i], B: polygon[(i + 1) % polygon.Count])).ToList();
+            var polygonEdges = Edges(polygon, true).ToList();
             return VertexEdges().Any(e => polygonEdges.Any(p => Intersect.SegmentSegment(e.A, e.B, p.A, p.B) is not null))
                 || MathUtils.PointInPolygon(Vertices[0], polygon)
                 || (IsClosed && MathUtils.PointInPolygon(polygon[0], Vertices));
         }
 
-        /// <summary>Consecutive vertex pairs, closing back to the first when closed.</summary>
-        private IEnumerable<(Vec A, Vec B)> VertexEdges()
+        private IEnumerable<(Vec A, Vec B)> VertexEdges() => Edges(Vertices, IsClosed);
+
+        /// <summary>Consecutive pairs of points, closing back to the first when closed.</summary>
+        private static IEnumerable<(Vec A, Vec B)> Edges(IReadOnlyList<Vec> v, bool closed)
         {
-            var v = Vertices;
             for (int i = 0; i < v.Count - 1; i++)
             {
                 yield return (v[i], v[i + 1]);
             }
-            if (IsClosed && v.Count > 2)
+            if (closed && v.Count > 2)
             {
                 yield return (v[^1], v[0]);
             }

@@ -79,6 +79,26 @@ public class EditorEditingTests
     }
 
     [Fact]
+    public void A_marquee_picks_shapes_it_crosses_holds_or_lies_inside()
+    {
+        var e = new Editing();
+        var filled = e.Drag(AnnotationTool.FilledRectangle, false, false, (100, 100), (400, 400))!;
+        var ellipse = e.Drag(AnnotationTool.Ellipse, false, false, (500, 100), (700, 300))!;
+        var stroke = e.Drag(AnnotationTool.Freehand, false, false, (100, 500), (300, 500), (300, 700))!;
+        var rotated = new AnnoShape { X = 850, Y = 500, Rotation = Math.PI / 4, Kind = new AnnoShapeKind.Geo(new GeoProps()) };
+        e.Editor.AddShapes([rotated]);
+
+        Assert.Equal([filled.Id], e.Editor.ShapesIn(new Box(200, 200, 10, 10)).Select(s => s.Id));
+        // Inside the ellipse's box but beyond its curve.
+        Assert.Empty(e.Editor.ShapesIn(new Box(505, 105, 20, 20)));
+        Assert.Equal([ellipse.Id], e.Editor.ShapesIn(new Box(590, 90, 20, 20)).Select(s => s.Id));
+        Assert.Empty(e.Editor.ShapesIn(new Box(150, 550, 100, 100)));
+        Assert.Equal([stroke.Id], e.Editor.ShapesIn(new Box(50, 450, 300, 300)).Select(s => s.Id));
+        // The rotated square's corner reaches left of its origin.
+        Assert.Equal([rotated.Id], e.Editor.ShapesIn(new Box(790, 560, 20, 20)).Select(s => s.Id));
+    }
+
+    [Fact]
     public void Dragging_and_nudging_move_the_selection_inside_the_page_limits()
     {
         var e = new Editing();

@@ -50,15 +50,24 @@ public class RendererTests
     [InlineData(true)]
     public void Freehand_ink_is_one_filled_outline_half_the_stroke_width_around_its_points(bool isPen)
     {
-        var points = Enumerable.Range(0, 21).Select(i => new Vec(i * 10, 0, 0.5)).ToList();
-        var element = Assert.Single(Render(new AnnoShapeKind.Draw(new DrawProps { Points = points, StrokeWidth = 10, IsPen = isPen, IsComplete = true })));
+        var e = new Editing();
+        e.Editor.Tool = AnnotationTool.Freehand;
+        for (int i = 0; i <= 20; i++)
+        {
+            var pointer = Editing.At(100 + i * 10, 100) with { IsPen = isPen, Pressure = 0.9 };
+            if (i == 0) e.Editor.PointerDown(pointer); else e.Editor.PointerMove(pointer);
+        }
+        e.Editor.PointerUp(Editing.At(300, 100));
+
+        var element = Assert.Single(AnnoShapeRenderer.Elements(e.Editor.Shapes.Single(), e.Document));
         Assert.Equal(Swatches.Red, element.Fill);
         Assert.Equal(PathSegmentKind.Close, element.Path!.Segments[^1].Kind);
         var outline = Points(element.Path);
         Assert.All(outline, p => Assert.False(p.IsNaN));
-        Assert.Equal(5, outline.Max(p => Math.Abs(p.Y)), 0.5);
-        Assert.InRange(outline.Min(p => p.X), -6, -3);
-        Assert.InRange(outline.Max(p => p.X), 203, 206);
+        // The slider's 4 is 4.44 on a 1000-pixel capture.
+        Assert.Equal(20 / 9d, outline.Max(p => Math.Abs(p.Y)), 0.2);
+        Assert.InRange(outline.Min(p => p.X), -3, -1);
+        Assert.InRange(outline.Max(p => p.X), 201, 203);
 
         Assert.Empty(Render(new AnnoShapeKind.Draw(new DrawProps())));
     }
