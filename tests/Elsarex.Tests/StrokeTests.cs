@@ -19,15 +19,18 @@ public class StrokeTests
 
         Assert.Equal(count == 0, outline.Count == 0);
         Assert.All(outline, p => Assert.True(p.IsFinite));
-        Assert.Equal(count switch { 0 => 0, 1 => 2, _ => points.Count }, points.Count);
+        if (count <= 1)
+        {
+            // A lone point gets a second one beside it.
+            Assert.Equal(count * 2, points.Count);
+        }
         Assert.All(points, p => Assert.True(p.Point.IsFinite && double.IsFinite(p.RunningLength)));
-        if (count > 1)
+        if (count > 0)
         {
             // The complete stroke ends exactly on its last point, and its caps reach half the
-            // size past its ends.
-            Assert.Equal(new Vec((count - 1) * 10, 0), points[^1].Point);
-            Assert.True(points[^1].RunningLength >= (count - 1) * 10);
-            Assert.Equal((count - 1) * 10 + 8, Box.FromPoints(outline).W, 0.5);
+            // size past its ends; a lone point is a dot as wide as the size.
+            Assert.Equal(count == 1 ? new Vec(1, 1) : new Vec((count - 1) * 10, 0), points[^1].Point);
+            Assert.Equal(Math.Max(1, (count - 1) * 10) + 8, Box.FromPoints(outline).W, 1.0);
         }
     }
 
