@@ -167,14 +167,8 @@ public class EditorEditingTests
 
         e.Drag(true, false, (handle.X, handle.Y), (250, 240));
         Assert.Equal(Math.PI / 2, e.Shape(box.Id).Rotation, 9);
-        Assert.Equal(new Box(100, 100, 100, 100), e.Document.PageBounds(box.Id)!.Value with { }, new BoxComparer());
-    }
-
-    private sealed class BoxComparer : IEqualityComparer<Box>
-    {
-        public bool Equals(Box a, Box b) =>
-            Math.Abs(a.X - b.X) < 1e-9 && Math.Abs(a.Y - b.Y) < 1e-9 && Math.Abs(a.W - b.W) < 1e-9 && Math.Abs(a.H - b.H) < 1e-9;
-
-        public int GetHashCode(Box box) => 0;
+        // A quarter turn about its centre leaves a square's page bounds where they were.
+        var bounds = e.Document.PageBounds(box.Id)!.Value;
+        Assert.Equal([100, 100, 100, 100], new[] { bounds.X, bounds.Y, bounds.W, bounds.H }, (a, b) => Math.Abs(a - b) < 1e-9);
     }
 }
