@@ -24,7 +24,7 @@ public sealed class AnnoEditor
                 return;
             }
             _tool = value;
-            StopEditingText();
+            StopEditingText(keepTool: true);
             if (_tool != AnnotationTool.Select)
             {
                 SelectedIds.Clear();
@@ -1333,7 +1333,9 @@ public sealed class AnnoEditor
         NotifyChanged();
     }
 
-    public void StopEditingText()
+    /// Ends text editing; under the Text tool it returns to Select unless keepTool is set, as when
+    /// the user has just picked a tool.
+    public void StopEditingText(bool keepTool = false)
     {
         if (EditingTextId is not { } id)
         {
@@ -1348,7 +1350,7 @@ public sealed class AnnoEditor
             SelectedIds.Remove(id);
         }
         OnEditingTextChanged?.Invoke(null);
-        if (Tool == AnnotationTool.Text)
+        if (!keepTool && Tool == AnnotationTool.Text)
         {
             Tool = AnnotationTool.Select;
         }

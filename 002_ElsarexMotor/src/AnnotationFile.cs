@@ -148,7 +148,7 @@ public sealed class AnnotationFile
     {
         var root = new JsonObject
         {
-            ["version"] = Version,
+            ["version"] = CurrentVersion,
             ["baseImageFileName"] = BaseImageFileName,
             ["shapes"] = JsonSerializer.SerializeToNode(Shapes, MotorJson.Options),
             ["bindings"] = JsonSerializer.SerializeToNode(Bindings, MotorJson.Options),

@@ -111,7 +111,7 @@ public readonly record struct Mat(double A, double B, double C, double D, double
             {
                 var scale = Math.Sqrt(C * C + D * D);
                 var rotation =
-                    MathUtils.HalfPi + Math.Acos(C / scale) * (D > 0 ? 1 : -1);
+                    -MathUtils.HalfPi + Math.Acos(C / scale) * (D > 0 ? 1 : -1);
                 return new DecomposedMat(E, F, (A * D - B * C) / scale, scale, rotation);
             }
             else

@@ -172,9 +172,9 @@ public sealed class PathBuilder
       var handleMultiplier = 4.0 / 3.0 * Math.Tan((endAngle - startAngle) / 4);
       var controlPoint1 = new Vec(startPoint.X + handleMultiplier * startDerivative.X, startPoint.Y + handleMultiplier * startDerivative.Y, 1);
       var controlPoint2 = new Vec(endPoint.X - handleMultiplier * endDerivative.X, endPoint.Y - handleMultiplier * endDerivative.Y, 1);
-      // Per-command options go only on the first piece, so the joins inside the arc get default
-      // offset and roundness.
-      Cubic(endPoint, controlPoint1, controlPoint2, i is 0 ? opts : default);
+      // Per-command options go only on the last piece, which ends at the arc's endpoint, so the
+      // joins inside the arc get default offset and roundness.
+      Cubic(endPoint, controlPoint1, controlPoint2, i == segments - 1 ? opts : default);
     }
     return this;
   }

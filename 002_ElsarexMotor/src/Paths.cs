@@ -68,7 +68,8 @@ public sealed class PathData
 
     public PathData AddPath(PathData other)
     {
-        foreach (var seg in other._segments)
+        // A copy is walked, so a path can append itself.
+        foreach (var seg in other._segments.ToArray())
         {
             switch (seg.Kind)
             {

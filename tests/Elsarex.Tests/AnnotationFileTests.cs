@@ -47,6 +47,10 @@ public class AnnotationFileTests
         Assert.Equal(version, file.Version);
         Assert.Equal(version >= 2 ? 1 : 0, file.Shapes.Count);
         Assert.Empty(file.Bindings);
+
+        // A saved file is written in the current version, so its shapes are read back.
+        file.Shapes = [Box];
+        Assert.Equal([Box], AnnotationFile.Parse(file.ToJson()).Shapes);
     }
 
     [Theory]

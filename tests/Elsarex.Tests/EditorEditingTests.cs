@@ -21,6 +21,13 @@ public class EditorEditingTests
         Assert.Null(e.Editor.EditingTextId);
         Assert.Equal(AnnotationTool.Select, e.Editor.Tool);
 
+        // Picking Text while a text is edited under Select keeps Text.
+        var changes = 0;
+        e.Editor.ToolChanged += () => changes++;
+        e.Editor.StartEditingText(id);
+        e.Editor.Tool = AnnotationTool.Text;
+        Assert.Equal((AnnotationTool.Text, 1), (e.Editor.Tool, changes));
+
         e.Drag(AnnotationTool.Text, false, false, (450, 300));
         Assert.Equal(id, e.Editor.EditingTextId);
         Assert.Single(e.Editor.Shapes);

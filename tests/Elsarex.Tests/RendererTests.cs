@@ -103,6 +103,20 @@ public class RendererTests
     }
 
     [Fact]
+    public void A_hand_drawn_arrow_bent_past_a_quarter_turn_ends_at_its_tip()
+    {
+        var body = Render(new AnnoShapeKind.Arrow(new ArrowProps { End = new Vec(200, 0), StrokeWidth = 4, Bend = 150, Dash = DashStyle.Draw }))[0].Path!;
+        Assert.Equal(0, Vec.Dist(new Vec(200, 0), body.Segments[^1].Points[^1]), 9);
+    }
+
+    [Fact]
+    public void A_path_can_repeat_itself()
+    {
+        var path = new PathData().MoveTo(new Vec(0, 0)).LineTo(new Vec(10, 0)).Close();
+        Assert.Equal(6, path.AddPath(path).Segments.Count);
+    }
+
+    [Fact]
     public void Arrows_bound_to_shapes_stop_at_their_outlines()
     {
         var from = new AnnoShape { X = 0, Y = 0, Kind = new AnnoShapeKind.Geo(new GeoProps { StrokeWidth = 4 }) };
