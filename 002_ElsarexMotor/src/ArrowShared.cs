@@ -22,8 +22,8 @@ public static class ArrowShared {
 	}
 
 	public static bool IsArrowStraight(ArrowProps props) {
-		// A bend below 8 in either direction counts as straight.
-		return Math.Abs(props.Bend) < 8;
+		// A bend below MinArrowBend in either direction counts as straight.
+		return Math.Abs(props.Bend) < ArrowConstants.MinArrowBend;
 	}
 
 	public static BoundShapeInfo? GetBoundShapeInfo(AnnoDocument document, AnnoShape arrow, ArrowTerminal terminal) {

@@ -20,7 +20,7 @@ public static class CurvedArrow
 
 		double bend = arrowProps.Bend;
 
-		if (Math.Abs(bend) > Math.Abs(arrowProps.Bend * 10))
+		if (Math.Abs(bend) > Math.Abs(arrowProps.Bend * ArrowConstants.WayTooBigArrowBendFactor))
 		{
 			return StraightArrow.Info(document, shape, bindings);
 		}
@@ -42,16 +42,12 @@ public static class CurvedArrow
 		var startInfo = ArrowShared.GetBoundShapeInfo(document, shape, ArrowTerminal.Start);
 		var endInfo = ArrowShared.GetBoundShapeInfo(document, shape, ArrowTerminal.End);
 
-		Vec tempA = A;
-		Vec tempB = B;
-		Vec tempC = C;
-
 		// Coincident terminals give no arc, so a zero-length straight body is returned before any
 		// arc is computed.
-		if (Vec.ApproxEquals(tempA, tempB))
+		if (Vec.ApproxEquals(A, B))
 		{
-			return new ArrowInfo(bindings, new ArrowPoint(tempA, tempA, arrowProps.ArrowheadStart), new ArrowPoint(tempB, tempB, arrowProps.ArrowheadEnd), tempC,
-				new ArrowBody.Straight(tempA, tempB), null, false);
+			return new ArrowInfo(bindings, new ArrowPoint(A, A, arrowProps.ArrowheadStart), new ArrowPoint(B, B, arrowProps.ArrowheadEnd), C,
+				new ArrowBody.Straight(A, B), null, false);
 		}
 
 		// The sign of bend fixes which way round the circle every angular distance below is
@@ -59,9 +55,9 @@ public static class CurvedArrow
 		bool isClockwise = bend < 0;
 		System.Func<double, double, double> distFn = isClockwise ? MathUtils.ClockwiseAngleDist : MathUtils.CounterClockwiseAngleDist;
 
-		var originalArc = ArrowShared.GetArcInfo(tempA, tempB, tempC);
-		double originalAngleA = Vec.Angle(originalArc.Center, tempA);
-		double originalAngleB = Vec.Angle(originalArc.Center, tempB);
+		var originalArc = ArrowShared.GetArcInfo(A, B, C);
+		double originalAngleA = Vec.Angle(originalArc.Center, A);
+		double originalAngleB = Vec.Angle(originalArc.Center, B);
 		double originalArcLength = distFn(originalAngleA, originalAngleB);
 
 		// A zero or non-finite arc (for example from collinear points) falls back to the straight
@@ -71,15 +67,14 @@ public static class CurvedArrow
 			return StraightArrow.Info(document, shape, bindings);
 		}
 
-		Vec maybeA = tempA;
-		Vec maybeB = tempB;
-		Vec maybeC = tempC;
+		Vec maybeA = A;
+		Vec maybeB = B;
+		Vec maybeC = C;
 
 		Mat arrowPageXform = shape.PageTransform;
 
-		double dx = 0, dy = 0;
-		const double INSET = 10;
-		double safety = INSET;
+		double insetA = 0, insetB = 0;
+		double safety = ArrowConstants.BoundArrowOffset;
 
 		if (startInfo is { IsExact: false } si)
 		{
@@ -97,7 +92,7 @@ public static class CurvedArrow
 					// With an arrowhead, the tip is pulled back by 10 plus half of both strokes:
 					// strokes 2 and 4 give 10+1+2=13.
 					double halfStrokes = strokeWidth / 2 + si.Shape.StrokeWidth / 2;
-					dx = INSET + halfStrokes;
+					insetA = ArrowConstants.BoundArrowOffset + halfStrokes;
 					safety += halfStrokes;
 				}
 			}
@@ -116,7 +111,7 @@ public static class CurvedArrow
 				if (arrowProps.ArrowheadEnd != Arrowhead.None)
 				{
 					double halfStrokes = strokeWidth / 2 + ei.Shape.StrokeWidth / 2;
-					dy = INSET + halfStrokes;
+					insetB = ArrowConstants.BoundArrowOffset + halfStrokes;
 					safety += halfStrokes;
 				}
 			}
@@ -130,19 +125,19 @@ public static class CurvedArrow
 		Vec insetPointA = maybeA;
 		Vec insetPointB = maybeB;
 
-		if (dx != 0)
+		if (insetA != 0)
 		{
-			// This is a trial position. An angle offset of arcLength*dx/radLength equals
-			// dx/radius, so dx=13 on radius 100 moves 0.13 rad toward the other end.
+			// This is a trial position. An angle offset of arcLength*insetA/radLength equals
+			// insetA/radius, so insetA=13 on radius 100 moves 0.13 rad toward the other end.
 			insetPointA = Vec.Add(originalArc.Center,
-				Vec.Mul(Vec.FromAngle(angA + arcLength * (dx / radLength * (isClockwise ? 1 : -1)), 1),
+				Vec.Mul(Vec.FromAngle(angA + arcLength * (insetA / radLength * (isClockwise ? 1 : -1)), 1),
 					originalArc.Radius));
 		}
 
-		if (dy != 0)
+		if (insetB != 0)
 		{
 			insetPointB = Vec.Add(originalArc.Center,
-				Vec.Mul(Vec.FromAngle(angB + arcLength * (dy / radLength * (isClockwise ? -1 : 1)), 1),
+				Vec.Mul(Vec.FromAngle(angB + arcLength * (insetB / radLength * (isClockwise ? -1 : 1)), 1),
 					originalArc.Radius));
 		}
 
@@ -151,44 +146,44 @@ public static class CurvedArrow
 		// less 0.1.
 		if (Vec.DistMin(insetPointA, insetPointB, safety))
 		{
-			if (dx != 0 && dy != 0)
+			if (insetA != 0 && insetB != 0)
 			{
-				dx *= -1.5;
-				dy *= -1.5;
+				insetA *= -1.5;
+				insetB *= -1.5;
 			}
-			else if (dx != 0)
+			else if (insetA != 0)
 			{
-				dx *= -2;
+				insetA *= -2;
 			}
-			else if (dy != 0)
+			else if (insetB != 0)
 			{
-				dy *= -2;
+				insetB *= -2;
 			}
 
 			double outA = 0.1 - distFn(originalAngleA, angA) * originalArc.Radius;
 			double outB = 0.1 - distFn(angB, originalAngleB) * originalArc.Radius;
 
-			dx = MathUtils.Max(dx, outA);
-			dy = MathUtils.Max(dy, outB);
+			insetA = MathUtils.Max(insetA, outA);
+			insetB = MathUtils.Max(insetB, outB);
 		}
 
-		if (dx != 0)
+		if (insetA != 0)
 		{
 			maybeA = Vec.Add(originalArc.Center,
-				Vec.Mul(Vec.FromAngle(angA + arcLength * (dx / radLength * (isClockwise ? 1 : -1)), 1),
+				Vec.Mul(Vec.FromAngle(angA + arcLength * (insetA / radLength * (isClockwise ? 1 : -1)), 1),
 					originalArc.Radius));
 		}
 
-		if (dy != 0)
+		if (insetB != 0)
 		{
 			maybeB = Vec.Add(originalArc.Center,
-				Vec.Mul(Vec.FromAngle(angB + arcLength * (dy / radLength * (isClockwise ? -1 : 1)), 1),
+				Vec.Mul(Vec.FromAngle(angB + arcLength * (insetB / radLength * (isClockwise ? -1 : 1)), 1),
 					originalArc.Radius));
 		}
 
-		if (startInfo is { IsExact: false } sii)
+		if (startInfo is { IsExact: false } startBound)
 		{
-			if (endInfo is { IsExact: false } iii)
+			if (endInfo is { IsExact: false } endBound)
 			{
 				angA = Vec.Angle(originalArc.Center, maybeA);
 				angB = Vec.Angle(originalArc.Center, maybeB);
@@ -196,7 +191,7 @@ public static class CurvedArrow
 				radLength = arcLength * originalArc.Radius;
 
 				ArrowShared.Relationship rel = ArrowShared.BoundShapeRelationship(
-					document, sii.Shape.Id, iii.Shape.Id);
+					document, startBound.Shape.Id, endBound.Shape.Id);
 
 				// A double-bound arc shorter than 30 reverts to the unclipped terminals and bend
 				// point.
@@ -204,14 +199,14 @@ public static class CurvedArrow
 				{
 					if (rel == ArrowShared.Relationship.Safe)
 					{
-						if (!sii.DidIntersect)
+						if (!startBound.DidIntersect)
 						{
 							maybeA = A;
 						}
 
 						// If the end missed its shape or ended up behind the start, it is placed
 						// about 10 units past the start, at most 90% of the arc.
-						if (!iii.DidIntersect || distFn(originalAngleA, angA) > distFn(originalAngleA, angB))
+						if (!endBound.DidIntersect || distFn(originalAngleA, angA) > distFn(originalAngleA, angB))
 						{
 							double moveAmount = MathUtils.Min(0.9, 10 / radLength) * (isClockwise ? 1 : -1);
 							maybeB = Vec.Add(originalArc.Center,
@@ -267,16 +262,16 @@ public static class CurvedArrow
 	{
 		var inv = info.Transform.Inverse;
 
-		Vec thisEnd_ = inv.ApplyToPoint(arrowPageTransform.ApplyToPoint(thisEnd));
-		Vec otherEnd_ = inv.ApplyToPoint(arrowPageTransform.ApplyToPoint(otherEnd));
+		Vec thisEndLocal = inv.ApplyToPoint(arrowPageTransform.ApplyToPoint(thisEnd));
+		Vec otherEndLocal = inv.ApplyToPoint(arrowPageTransform.ApplyToPoint(otherEnd));
 		Vec centerInLocal = inv.ApplyToPoint(arrowPageTransform.ApplyToPoint(arcCenter));
 
 		Vec fromPt = measureFromStart
 			? inv.ApplyToPoint(arrowPageTransform.ApplyToPoint(startPoint ?? otherEnd))
-			: thisEnd_;
+			: thisEndLocal;
 		Vec toPt = measureFromStart
-			? thisEnd_
-			: otherEnd_;
+			? thisEndLocal
+			: otherEndLocal;
 
 		var geometryHits = info.Geometry.IntersectCircle(centerInLocal, radius);
 		Vec? result = null;
@@ -287,14 +282,14 @@ public static class CurvedArrow
 			var toAng = centerInLocal.Angle(toPt);
 			var dAB = distFn(fromAng, toAng);
 
-			var dFn = geometryHits
+			var hitsInSpan = geometryHits
 				.Where(i => distFn(fromAng, centerInLocal.Angle(i)) <= dAB);
 
 			double targetDist = dAB * targetFraction;
 
 			result = (info.IsClosed
-					? dFn.OrderBy(i => Math.Abs(distFn(fromAng, centerInLocal.Angle(i)) - targetDist))
-					: dFn.OrderBy(i => distFn(fromAng, centerInLocal.Angle(i))))
+					? hitsInSpan.OrderBy(i => Math.Abs(distFn(fromAng, centerInLocal.Angle(i)) - targetDist))
+					: hitsInSpan.OrderBy(i => distFn(fromAng, centerInLocal.Angle(i))))
 				.Select(i => new Vec?(i)).FirstOrDefault();
 		}
 
@@ -302,16 +297,16 @@ public static class CurvedArrow
 		{
 			if (info.IsClosed)
 			{
-				var closest = info.Geometry.NearestPoint(thisEnd_);
+				var closest = info.Geometry.NearestPoint(thisEndLocal);
 
-				if (Vec.DistMin(closest, thisEnd_, 1))
+				if (Vec.DistMin(closest, thisEndLocal, 1))
 				{
 					result = closest;
 				}
 			}
 			else
 			{
-				result = thisEnd_;
+				result = thisEndLocal;
 			}
 		}
 

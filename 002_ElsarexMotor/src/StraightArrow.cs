@@ -41,7 +41,7 @@ namespace Elsarex.Motor
             double startTargetPadding = 0;
             double endTargetPadding = 0;
             // Minimum length the padded arrow must keep, grown by each inset applied.
-            double boundsPoly = 10;
+            double minLength = ArrowConstants.MinArrowLength;
             double strokeWidth = props.StrokeWidth;
 
             bool bothBoundsTheSame = startInfo is not null && endInfo is not null && startInfo.Shape.Id == endInfo.Shape.Id;
@@ -82,24 +82,24 @@ namespace Elsarex.Motor
                     // Gap keeps the head clear of the target's stroke; e.g. stroke 4 on a target
                     // of stroke 2 gives inset 3 and padding 13.
                     double inset = strokeWidth / 2 + startInfo.Shape.StrokeWidth / 2;
-                    startTargetPadding = 10 + inset;
-                    boundsPoly += inset;
+                    startTargetPadding = ArrowConstants.BoundArrowOffset + inset;
+                    minLength += inset;
                 }
 
                 if (relationship != ArrowShared.Relationship.EndContainsStart && endInfo is not null &&
                     props.ArrowheadEnd != Arrowhead.None && !endInfo.IsExact)
                 {
                     double inset = strokeWidth / 2 + endInfo.Shape.StrokeWidth / 2;
-                    endTargetPadding = 10 + inset;
-                    boundsPoly += inset;
+                    endTargetPadding = ArrowConstants.BoundArrowOffset + inset;
+                    minLength += inset;
                 }
             }
 
             Vec adjStart = Vec.Add(startTerm, Vec.Mul(deltaNorm, startTargetPadding * (shouldDisplayInArrowDirection ? -1 : 1)));
             Vec adjEnd = Vec.Sub(endTerm, Vec.Mul(deltaNorm, endTargetPadding * (shouldDisplayInArrowDirection ? -1 : 1)));
-            // If padding would make the arrow shorter than boundsPoly, padding is flipped to
+            // If padding would make the arrow shorter than minLength, padding is flipped to
             // extend outward; 1.5 times when both ends are padded.
-            if (Vec.DistMin(adjStart, adjEnd, boundsPoly))
+            if (Vec.DistMin(adjStart, adjEnd, minLength))
             {
                 if (startTargetPadding != 0 && endTargetPadding != 0)
                 {
@@ -150,13 +150,12 @@ namespace Elsarex.Motor
 
         /// <summary>Pull a bound endpoint onto its target's outline.</summary>
         private static void UpdateArrowheadPointWithBoundShape(
-            ref Vec point, Vec opposite, Mat arrowPageTransform, ArrowShared.BoundShapeInfo? targetShapeInfo)
+            ref Vec point, Vec opposite, Mat arrowPageTransform, ArrowShared.BoundShapeInfo? info)
         {
-            if (targetShapeInfo is null)
+            if (info is null)
             {
                 return;
             }
-            ArrowShared.BoundShapeInfo info = targetShapeInfo;
 
             if (info.IsExact)
             {
