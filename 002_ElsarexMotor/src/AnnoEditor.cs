@@ -744,8 +744,7 @@ public sealed class AnnoEditor
         {
             return pointer;
         }
-        // This assigns to the parameter copy. If PointerInfo is a class, it changes the caller's
-        // object too.
+        // PointerInfo is a struct, so this changes only the parameter copy.
         pointer.PagePoint = new Vec(
             Math.Min(Math.Max(pointer.PagePoint.X, limits.MinX), limits.MaxX),
             Math.Min(Math.Max(pointer.PagePoint.Y, limits.MinY), limits.MaxY),
@@ -771,8 +770,7 @@ public sealed class AnnoEditor
                     // each other is treated as closed.
                     if (props.Points.Count > 3)
                     {
-                        var same = Vec.DistMin(props.Points[0], props.Points[^1], props.StrokeWidth * 2);
-                        if (same)
+                        if (Vec.DistMin(props.Points[0], props.Points[^1], props.StrokeWidth * 2))
                         {
                             isClosed = true;
                         }
@@ -936,7 +934,7 @@ public sealed class AnnoEditor
         {
             // The snap keeps the arrow's length and moves the end to the nearest 15° direction
             // around the start.
-            internalPoint = AxisSnapped(props.Start, internalPoint);
+            internalPoint = AngleSnapped(props.Start, internalPoint);
         }
         Document.Update(id, s =>
         {
@@ -951,7 +949,7 @@ public sealed class AnnoEditor
 
     /// Snaps an arrow's drag to 15° increments relative to the anchor, keeping
     /// the current length.
-    private static Vec AxisSnapped(Vec anchor, Vec point)
+    private static Vec AngleSnapped(Vec anchor, Vec point)
     {
         var delta = Vec.Sub(point, anchor);
         // A zero or NaN length has no direction, so the point is returned unsnapped.
@@ -1131,11 +1129,11 @@ public sealed class AnnoEditor
             return;
         }
         // The shape's map into the selection's local space.
-        var shapeToPage = Mat.Multiply(selectionTransform.Inverse, shape.PageTransform);
+        var shapeToSelection = Mat.Multiply(selectionTransform.Inverse, shape.PageTransform);
         // For a shape rotated inside the selection, the selection's X and Y scales are mixed by
         // |cos| and |sin| of its relative angle. At 90° the shape's width takes scaleY, and at 0°
         // it takes scaleX unchanged.
-        var angle = shapeToPage.Rotation;
+        var angle = shapeToSelection.Rotation;
         var cos = Math.Abs(Math.Cos(angle));
         var sin = Math.Abs(Math.Sin(angle));
         var sx = scaleX * cos + scaleY * sin;
@@ -1143,7 +1141,7 @@ public sealed class AnnoEditor
         // A box flipped by a negative scale is placed from its far corner, which the flip turns
         // into its top-left; drawn points and arrow ends flip around the origin itself.
         var size = shape.Kind is AnnoShapeKind.Draw or AnnoShapeKind.Arrow ? default : Document.Geometry(shape).Bounds;
-        var localOrigin = shapeToPage.ApplyToPoint(new Vec(sx < 0 ? size.W : 0, sy < 0 ? size.H : 0, 1));
+        var localOrigin = shapeToSelection.ApplyToPoint(new Vec(sx < 0 ? size.W : 0, sy < 0 ? size.H : 0, 1));
         var newLocalOrigin = new Vec(anchor.X + (localOrigin.X - anchor.X) * scaleX, anchor.Y + (localOrigin.Y - anchor.Y) * scaleY, 1);
         var newPageOrigin = selectionTransform.ApplyToPoint(newLocalOrigin);
 
@@ -1379,13 +1377,13 @@ public sealed class AnnoEditor
         {
             // The top-left is in page space, so the local align `adjust` is
             // rotated by the shape's rotation before it is applied.
-            var withX = s;
+            var moved = s;
             if (adjust is { } d)
             {
                 var pageAdjust = Vec.Rot(d, s.Rotation);
-                withX = s with { X = s.X - pageAdjust.X, Y = s.Y - pageAdjust.Y };
+                moved = s with { X = s.X - pageAdjust.X, Y = s.Y - pageAdjust.Y };
             }
-            return withX with { Kind = new AnnoShapeKind.Text(next) };
+            return moved with { Kind = new AnnoShapeKind.Text(next) };
         });
         NotifyChanged();
     }

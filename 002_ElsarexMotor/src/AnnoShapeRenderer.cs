@@ -102,7 +102,7 @@ namespace Elsarex.Motor
             {
                 return [];
             }
-            List<RenderElement> out_ =
+            List<RenderElement> elements =
             [
                 StrokeElement(ArrowPath.Body(info), arrow.Dash, arrow.StrokeWidth, arrow.Swatch, shape.Id.Raw),
             ];
@@ -113,14 +113,14 @@ namespace Elsarex.Motor
                 // as fill, open heads are stroke only.
                 if (Arrowheads.PathFor(info, which, arrow.StrokeWidth) is var (path, filled))
                 {
-                    out_.Add(new RenderElement
+                    elements.Add(new RenderElement
                     {
                         Content = new RenderContent.Path(path.SolidPath()),
                         Fill = filled ? arrow.Swatch : null, Stroke = arrow.Swatch, StrokeWidth = arrow.StrokeWidth,
                     });
                 }
             }
-            return out_;
+            return elements;
         }
     }
 }

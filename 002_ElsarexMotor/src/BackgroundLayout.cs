@@ -13,7 +13,7 @@ public readonly record struct BackgroundLayout(Box Canvas, Box Card, double Corn
         // Padding is a fraction of the shorter side, rounded to whole units: a 1000x600 capture at
         // 0.08 gives 48 on each side.
         var padding = Math.Round(Math.Max(0, edge * Math.Clamp(background.Padding, 0, 1)));
-        var card = new Box(
+        var canvas = new Box(
             content.X - padding,
             content.Y - padding,
             content.W + padding * 2,
@@ -22,7 +22,7 @@ public readonly record struct BackgroundLayout(Box Canvas, Box Card, double Corn
         // gives 10.8.
         var corner = Math.Clamp(edge * Math.Clamp(background.CornerRadius, 0, 0.5), 0, edge / 2);
         // Returned as (Canvas, Card): the padded box is the canvas and the content is the card.
-        return new(card, content, corner, ShadowFor(background.ShadowStyle, background.Shadow, edge));
+        return new(canvas, content, corner, ShadowFor(background.ShadowStyle, background.Shadow, edge));
     }
 
     public static ShadowLayer? ShadowFor(ShadowStyle style, double strength, double referenceEdge)
