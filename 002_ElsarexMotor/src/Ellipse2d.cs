@@ -37,10 +37,10 @@ namespace Elsarex.Motor
                 // Clamping keeps vertices inside the box despite rounding drift from the repeated
                 // rotation.
                 v.Add(new Vec(MathUtils.Clamp(rx + rx * cosPart, 0, w), MathUtils.Clamp(ry + ry * sinPart, 0, h)));
-                double tx = s * cosPart + c * sinPart;
-                double ty = c * cosPart - s * sinPart;
-                sinPart = tx;
-                cosPart = ty;
+                double nextSin = s * cosPart + c * sinPart;
+                double nextCos = c * cosPart - s * sinPart;
+                sinPart = nextSin;
+                cosPart = nextCos;
             }
             return v;
         }

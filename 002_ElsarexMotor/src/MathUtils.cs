@@ -88,16 +88,16 @@ public static class MathUtils
     /// </summary>
     public static double ShortAngleDist(double a0, double a1)
     {
-        var da = (a1 - a0) % (Math.PI * 2);
+        var da = (a1 - a0) % Pi2;
         // The result lies within [−π, π]. Example: from 0 to 3π/2 it is −π/2.
-        return ((2 * da) % (Math.PI * 2)) - da;
+        return ((2 * da) % Pi2) - da;
     }
 
     public static double SnapAngle(double r, int segments)
     {
-        var step = (Math.PI * 2) / segments;
+        var step = Pi2 / segments;
         var result = (Math.Floor((CanonicalizeRotation(r) + (step / 2)) / step) * step)
-            % (Math.PI * 2);
+            % Pi2;
         // These two steps move the result into (−π, π]. Example: with 8 segments, 3π/2 + 0.1 snaps
         // to −π/2.
         if (result < Math.PI) result += Pi2;

@@ -400,10 +400,9 @@ public sealed class PathBuilder
       }
       var thisCommandSupportsRoundness = SupportsRoundness(cmd);
       var otherCommandSupportsRoundness = otherIdx is int otherIdx3 && otherIdx3 < _commands.Count && SupportsRoundness(_commands[otherIdx3]);
-      var ti1 = commandInfo[i];
-      var ti2 = otherCommandInfo;
-      var tangentToNext = ti1?.TangentEnd;
-      var tangentToPrev = ti2?.TangentStart;
+      var thisCommandInfo = commandInfo[i];
+      var tangentToNext = thisCommandInfo?.TangentEnd;
+      var tangentToPrev = otherCommandInfo?.TangentStart;
       double roundnessAfter = 0;
       if (thisCommandSupportsRoundness && otherCommandSupportsRoundness && tangentToNext is Vec tangentToNext2)
       {
@@ -419,15 +418,14 @@ public sealed class PathBuilder
       }
       // Jitter is limited to a quarter of the shorter neighbouring length once the rounded part is
       // taken away. For example, lengths 20 and 12 with roundness 2 give (12 - 4) / 4 = 2.
-      var lengthCompare = Math.Min(ti1?.Length ?? double.PositiveInfinity, ti2?.Length ?? double.PositiveInfinity) - roundnessAfter * 2;
+      var lengthCompare = Math.Min(thisCommandInfo?.Length ?? double.PositiveInfinity, otherCommandInfo?.Length ?? double.PositiveInfinity) - roundnessAfter * 2;
       var offsetMax = Math.Max(0, lengthCompare / 4);
-      var offsetAmount2 = Clamp(offsetAmount, 0, offsetMax);
+      var clampedOffset = Clamp(offsetAmount, 0, offsetMax);
       // Each side of a rounded corner uses at most a quarter of its own segment, so two corners on
       // one segment cannot overlap.
-      var roundnessBefore = Min(roundnessAfter, (ti1?.Length ?? double.PositiveInfinity) / 4);
-      var roundnessAfterActual = Min(roundnessAfter, (ti2?.Length ?? double.PositiveInfinity) / 4);
-      var dc = new DrawCommand(cmd, offsetAmount2, roundnessBefore, roundnessAfterActual, tangentToNext, tangentToPrev);
-      drawCommands.Add(dc);
+      var roundnessBefore = Min(roundnessAfter, (thisCommandInfo?.Length ?? double.PositiveInfinity) / 4);
+      var roundnessAfterActual = Min(roundnessAfter, (otherCommandInfo?.Length ?? double.PositiveInfinity) / 4);
+      drawCommands.Add(new DrawCommand(cmd, clampedOffset, roundnessBefore, roundnessAfterActual, tangentToNext, tangentToPrev));
       if (cmd.IsClose && currentMoveIdx is int moveIdx)
       {
         // The Move of a closed subpath gets the closing corner's roundness, so drawing starts
@@ -435,11 +433,11 @@ public sealed class PathBuilder
         moveToOverrideRoundness[moveIdx] = roundnessAfterActual;
       }
     }
-    foreach (var (moveIdx, roundness2) in moveToOverrideRoundness)
+    foreach (var (moveIdx, moveRoundness) in moveToOverrideRoundness)
     {
       if (moveIdx < drawCommands.Count)
       {
-        drawCommands[moveIdx] = drawCommands[moveIdx] with { RoundnessAfter = roundness2 };
+        drawCommands[moveIdx] = drawCommands[moveIdx] with { RoundnessAfter = moveRoundness };
       }
     }
     return drawCommands;
