@@ -1,6 +1,6 @@
 namespace Elsarex.Motor;
 
-/// <summary>Properties for <see cref="TextBuilder"/>.</summary>
+/// <summary>Properties of a text annotation.</summary>
 public sealed record TextProps
 {
     /// <summary>UTF-8 text. <c>\n</c> creates a line break.</summary>
@@ -25,7 +25,7 @@ public sealed record TextProps
     public bool AutoSize { get; init; } = true;
 }
 
-/// <summary>Properties for <see cref="RedactionBuilder"/>.</summary>
+/// <summary>Properties of a redaction annotation.</summary>
 public sealed record RedactionProps
 {
     /// <summary>Fill pattern. Default <see cref="RedactionKind.Blur"/>.</summary>
@@ -38,7 +38,7 @@ public sealed record RedactionProps
     public double Density { get; init; } = 0.55;
 }
 
-/// <summary>Properties for <see cref="HighlightBuilder"/>.</summary>
+/// <summary>Properties of a highlight annotation.</summary>
 public sealed record HighlightProps
 {
     /// <summary>Width in points. Default 100.</summary>
@@ -47,7 +47,7 @@ public sealed record HighlightProps
     public double H { get; init; } = 100;
 }
 
-/// <summary>Properties for <see cref="NumberedBuilder"/>.</summary>
+/// <summary>Properties of a numbered circle annotation.</summary>
 public sealed record NumberedProps
 {
     /// <summary>Counter to paint. Default 1.</summary>
